@@ -1,0 +1,243 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using DevExpress.XtraReports.UI;
+using System.Xml.Linq;
+using System.Reflection;
+
+namespace Sage.PL.Reports
+{
+    public class ReportWithDataSource
+    {
+        public XtraReportSymfonia GetReport(string repxPath)
+        {
+            //tagi raportu
+            List<string> tagi = new List<string>();
+
+            //sciezka repxDesigner
+            string designerPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), repxPath);
+
+            //Dodaj przykładowy tag
+            tagi.Add("Stopka testowa firmy Sage Polska");
+            XtraReportSymfonia reportZСodeBehind = new XtraReportSymfonia();
+            reportZСodeBehind.LoadLayout(designerPath);
+            reportZСodeBehind.Tag = tagi;
+
+            string repxFile = string.Empty;
+
+            try
+            {
+                using (StreamReader sr = new StreamReader(designerPath))
+                {
+                    repxFile = sr.ReadToEnd();
+                }
+            }
+            catch (Exception ex)
+            {
+
+                System.Windows.Forms.MessageBox.Show(ex.Message.ToString());
+            }
+
+            
+            List<string> list1 = new List<string>();
+            List<string> list2 = new List<string>();
+            string patern = "private DevExpress.XtraReports.UI.*?;";
+            string patern2 = " = new DevExpress.XtraReports.UI.*?();";
+
+            System.Text.RegularExpressions.MatchCollection m =
+            System.Text.RegularExpressions.Regex.Matches(repxFile, patern,
+            System.Text.RegularExpressions.RegexOptions.Singleline);
+
+            System.Text.RegularExpressions.MatchCollection m2 =
+            System.Text.RegularExpressions.Regex.Matches(repxFile, patern2,
+            System.Text.RegularExpressions.RegexOptions.Singleline);
+            foreach (var item in m)
+            {
+                list1.Add(item.ToString());
+            }
+            foreach (var item in m2)
+            {
+                list2.Add(item.ToString());
+            }
+            list1.Sort();
+            list2.Sort();
+
+            var sb = new System.Text.StringBuilder();
+
+            for (int i = 0; i < list1.Count; i++)
+            {
+                sb.Append(list1[i].TrimEnd(';')).Append(list2[i]).AppendLine();
+            }
+            string repxCode = sb.ToString();
+            string reportName = reportZСodeBehind.Name;
+           
+
+
+
+            string scriptCode = reportZСodeBehind.ScriptsSource;
+            //Clear usings
+            string usingpatern = "using.*?;";
+            System.Text.RegularExpressions.MatchCollection mscriptusings =
+            System.Text.RegularExpressions.Regex.Matches(scriptCode, usingpatern,
+            System.Text.RegularExpressions.RegexOptions.Singleline);
+            foreach (var item in mscriptusings)
+            {
+                scriptCode = scriptCode.Replace(item.ToString(), "");
+            }
+
+            string CompileCode = @"
+            using System;
+            using System.Windows.Forms;
+            using System.Data;
+            using System.Data.DataSetExtensions;
+            using System.Drawing;
+            using System.IO;
+            using System.Linq;
+            using System.Text.RegularExpressions;
+            using System.Xml;
+            using System.Xml.Serialization;
+            using System.Collections.Generic;
+            using System.Globalization;
+            using System.Reflection;
+            using DevExpress.XtraReports.UI;
+            using DevExpress.XtraReports;
+            using DevExpress.XtraPrinting;
+            using DevExpress.Data;
+            using System.Collections;
+            using System.ComponentModel;
+
+            namespace Raport
+            {                    
+                public class //ReportName
+                {
+                    private XtraReport report = new XtraReport();
+                    private object DataSource;
+                    private object Tag;
+
+                    //RepxCode
+
+                    //ScriptCode
+
+                    public //ReportName()
+                    {
+
+                    }
+                }               
+            }
+            ";
+
+            CompileCode = CompileCode.Replace("//RepxCode", repxCode).Replace("//ReportName", reportName).Replace("//ScriptCode", scriptCode);
+            
+            
+            Dictionary<string, string> providerOptions = new Dictionary<string, string> { { "CompilerVersion", "v4.0" } };
+
+            Microsoft.CSharp.CSharpCodeProvider provider = new Microsoft.CSharp.CSharpCodeProvider(providerOptions);
+            var compilerParams = new System.CodeDom.Compiler.CompilerParameters();
+
+            //Referenced Assemblies
+            compilerParams.ReferencedAssemblies.Add("System.dll");
+            compilerParams.ReferencedAssemblies.Add("System.Core.dll");
+            compilerParams.ReferencedAssemblies.Add("System.Data.dll");
+            compilerParams.ReferencedAssemblies.Add("System.Data.DataSetExtensions.dll");
+            compilerParams.ReferencedAssemblies.Add("System.Xml.Serialization.dll");
+            compilerParams.ReferencedAssemblies.Add("System.Xml.dll");
+            compilerParams.ReferencedAssemblies.Add("mscorlib.dll");
+            compilerParams.ReferencedAssemblies.Add("System.Windows.Forms.dll");
+            compilerParams.ReferencedAssemblies.Add("System.Drawing.dll");
+            compilerParams.ReferencedAssemblies.Add("System.Drawing.Design.dll");
+            compilerParams.ReferencedAssemblies.Add("System.Runtime.Serialization.dll");
+            compilerParams.ReferencedAssemblies.Add("System.IO.dll");
+            compilerParams.ReferencedAssemblies.Add("System.Linq.dll");
+            compilerParams.ReferencedAssemblies.Add("System.Globalization.dll");
+            compilerParams.ReferencedAssemblies.Add("System.ComponentModel.dll");
+            compilerParams.ReferencedAssemblies.Add("System.Reflection.dll");
+
+
+
+            //Task 1501 - zamiast podmieniać referencje .dll na konkretne wersje podmieniane są assembly najnowsze zainstalowane na komputerze, inaczej klasy i tak sobie zaciągają żądane DLLki zamiast ze swojego katalogu...
+            var usedAssemblyNames = new List<AssemblyName>
+            {
+                new AssemblyName("DevExpress.XtraReports.v20.2"),
+                new AssemblyName("DevExpress.XtraReports.v20.2.Extensions"),
+                new AssemblyName("DevExpress.XtraPrinting.v20.2"),
+                new AssemblyName("DevExpress.Utils.v20.2"),
+                new AssemblyName("DevExpress.Utils.v20.2.UI"),
+                new AssemblyName("DevExpress.Data.v20.2"),
+                new AssemblyName("DevExpress.Office.v20.2.Core"),
+                new AssemblyName("DevExpress.XtraLayout.v20.2"),
+                new AssemblyName("DevExpress.Printing.v20.2.Core"),
+                
+            };
+
+            foreach (var an in usedAssemblyNames)
+            {
+                var ass = Assembly.Load(an);
+                compilerParams.ReferencedAssemblies.Add(ass.Location);
+            }
+
+
+            compilerParams.WarningLevel = 1;
+            compilerParams.GenerateExecutable = false;
+            compilerParams.GenerateInMemory = true;
+
+            var compilerResults = provider.CompileAssemblyFromSource(compilerParams, CompileCode);
+            
+            if (compilerResults.Errors.Count > 0)
+            {
+                StringBuilder sbe = new StringBuilder();
+                sbe.Append("Podczas kompilacji zostały zwrócone następujące błędy:").AppendLine();
+                foreach (System.CodeDom.Compiler.CompilerError error in compilerResults.Errors)
+                    sbe.Append(error.ErrorNumber + ": " + error.ErrorText + " (linia: " + error.Line + ")").AppendLine();
+
+
+
+                System.Windows.Forms.MessageBox.Show(sbe.ToString(), "Błędy kompilacji",
+                                  System.Windows.Forms.MessageBoxButtons.OK,
+                                  System.Windows.Forms.MessageBoxIcon.Hand);
+                return new XtraReportSymfonia();
+            }
+            else
+            {
+                Assembly assembly = compilerResults.CompiledAssembly;
+                object attrctor = null;
+
+
+                foreach (var type in assembly.GetTypes())
+                {
+                    List<CustomAttributeData> attrList_MySet = new List<CustomAttributeData>(type.GetCustomAttributesData());
+
+                    if (attrList_MySet.Count > 0)
+                    {
+                        CustomAttributeData firstAttr = attrList_MySet[0];
+                        string attrAttributeTypeFullName = ((Type)firstAttr.GetType().GetProperty("AttributeType").GetValue(firstAttr, null)).FullName;
+                        object constuctorInstance = firstAttr.ConstructorArguments[0].Value;
+
+                        if (attrAttributeTypeFullName.Contains("DataSourceDefinition") && constuctorInstance is Type)
+                        {
+                            attrctor = Activator.CreateInstance(constuctorInstance as Type);
+                            break;
+                        }
+
+                    }
+                }
+                if (attrctor != null)
+                {
+                    Type attrType = attrctor.GetType();
+                    Type listType = typeof(List<>).MakeGenericType(attrType);
+                    reportZСodeBehind.DataSource = Activator.CreateInstance(listType);
+                }
+                else
+                {
+
+                    System.Windows.Forms.MessageBox.Show("Brak źródła danych");
+                }
+                return reportZСodeBehind;
+            };
+
+
+
+
+        }
+    }
+}

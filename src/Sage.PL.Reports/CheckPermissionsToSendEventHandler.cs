@@ -1,0 +1,4 @@
+namespace Sage.PL.Reports
+{
+	public delegate bool CheckPermissionsToSendEventHandler();
+}
