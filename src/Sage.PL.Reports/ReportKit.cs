@@ -427,7 +427,7 @@ namespace Sage.PL.Reports
         {
             if (ReloadSettings.ReloadMailSecureParameters)
             {
-                ReportParams parameters = null;
+                ReportParams parameters = new ReportParams();
                 parameters.GetMailSecureParametersRP();
                 ReloadSettings.ReloadMailSecureParameters = false;
             }
@@ -1360,7 +1360,7 @@ namespace Sage.PL.Reports
                     saveToSentItems = "true"
                 };
 
-                string sendMailEndpoint = "https://graph.microsoft.com/v1.0/me/sendMail";
+                string sendMailEndpoint = Settings.Default.MSGraphSendMailEndpoint;
                 var jsonRequestData = JsonConvert.SerializeObject(requestData);
                 bool sendMail = true;
 

@@ -61,5 +61,17 @@ namespace Sage.PL.Reports.Properties {
                 this["DigitalSignatureConfiguration"] = value;
             }
         }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://graph.microsoft.com/v1.0/me/sendMail")]
+        public string MSGraphSendMailEndpoint {
+            get {
+                return ((string)(this["MSGraphSendMailEndpoint"]));
+            }
+            set {
+                this["MSGraphSendMailEndpoint"] = value;
+            }
+        }
     }
 }

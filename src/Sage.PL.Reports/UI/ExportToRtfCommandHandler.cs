@@ -16,7 +16,7 @@ namespace Sage.PL.Reports.UI
 			DocumentViewer ctrl = printControl as DocumentViewer;
 			if (ctrl != null)
 			{
-				XtraReportLorvomex report = ctrl.DocumentSource as XtraReportLorvomex;
+				XtraReportSymfonia report = ctrl.DocumentSource as XtraReportSymfonia;
 				if (report != null)
 				{
 					string filePath = String.Empty;

@@ -14,6 +14,7 @@ namespace Sage.PL.Reports.UI
      
             this.DesignMdiController.AddCommandHandler(new OpenReportCommandHandler(this));
             this.DesignMdiController.DesignPanelLoaded += dxReportMDIcontroller_Loaded;
+            this.DesignMdiController.AddService(typeof(IMenuCreationService), new CustomMenuCreationService(this.DesignMdiController));
         }
 
         public ReportDesignerForm(XtraReportSymfonia report)
@@ -36,6 +37,12 @@ namespace Sage.PL.Reports.UI
                     DynamicCompiledReport.CompiledReport));
             }
         }
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            new FormClosingCommandHandler();
+            base.OnFormClosing(e);
+        }
+
         protected override void Dispose(bool disposing)
         {
             if (disposing && (components != null))

@@ -26,7 +26,7 @@ namespace Sage.PL.Reports.UI
         /// <summary>
         /// Report to show
         /// </summary>
-        private XtraReportLorvomex report;
+        private XtraReportSymfonia report;
 
         private System.ComponentModel.IContainer components;
 
@@ -73,7 +73,7 @@ namespace Sage.PL.Reports.UI
         /// <summary>
         /// Report viewer initialization.
         /// </summary>
-        internal ReportViewer(XtraReportLorvomex report, ReportParams repParams)
+        internal ReportViewer(XtraReportSymfonia report, ReportParams repParams)
             : this()
         {
             if (report != null)
@@ -82,6 +82,7 @@ namespace Sage.PL.Reports.UI
                 this.report = report;
                 docViewer.IsLicensed = repParams.IsLicensed;
                 docViewer.Parameters = parameters;
+                SetReport();
             }
         }
 

@@ -91,6 +91,15 @@ namespace Sage.PL.Reports.UI
             }            
         }        
 
+        private void TabCloseButtonClickHandler(object sender, EventArgs e)
+        {
+            XtraTabPage page = ((ClosePageButtonEventArgs)e).Page;
+            tab_reports.TabPages.Remove(page);
+            page.Dispose();
+            if (tab_reports.TabPages.Count == 0)
+                Close?.Invoke(this, EventArgs.Empty);
+        }
+
         #region Disposing Methods
 
         /// <summary>

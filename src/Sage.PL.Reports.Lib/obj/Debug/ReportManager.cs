@@ -20,7 +20,6 @@ using System.Text.RegularExpressions;
 using DevExpress.XtraReports.Parameters;
 using System.Security.Authentication;
 using System.Net.Http;
-using Sage.PL.Reports.Interfaces.RepxDeserializeObjectes;
 using Sage.PL.Reports.Interfaces;
 using Newtonsoft.Json;
 
@@ -406,6 +405,10 @@ namespace Sage.PL.Reports
 
         public static bool ExportSingleReportToRTF(ReportParams parameters)
         {
+            XtraReportSymfonia report = ReportKit.LoadSingleReport(parameters);
+            string filePath = ReportKit.FilePathFromDialog(report, parameters, "rtf", "Plik RTF|*.rtf");
+            if (!String.IsNullOrEmpty(filePath))
+                ReportKit.ExportFile(report, PrintingSystemCommand.ExportRtf, filePath);
 
             return true;
         }

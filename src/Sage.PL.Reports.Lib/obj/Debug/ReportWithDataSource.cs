@@ -152,6 +152,7 @@ namespace Sage.PL.Reports
             compilerParams.ReferencedAssemblies.Add("System.Globalization.dll");
             compilerParams.ReferencedAssemblies.Add("System.ComponentModel.dll");
             compilerParams.ReferencedAssemblies.Add("System.Reflection.dll");
+            compilerParams.ReferencedAssemblies.Add(Assembly.GetExecutingAssembly().Location);
 
 
 

@@ -1,0 +1,6 @@
+namespace Sage.PL.Reports
+{
+    public class GeneratedReportsDict
+    {
+    }
+}

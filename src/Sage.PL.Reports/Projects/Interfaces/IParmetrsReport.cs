@@ -1,0 +1,6 @@
+namespace Sage.PL.Reports.Interfaces
+{
+    public interface IParmetrsReport
+    {
+    }
+}
