@@ -40,7 +40,18 @@ namespace Sage.PL.Reports.Example
             SubscribeHost();
             ReportManager.ServerName = "localhost";
             ReportManager.DBName = "Kadry";
+            try
+            {
+                Run(args, cached);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Błąd: " + ex.Message);
+            }
+        }
 
+        static void Run(string[] args, bool cached)
+        {
             switch (args[0])
             {
                 case "init":

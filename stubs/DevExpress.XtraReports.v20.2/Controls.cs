@@ -98,7 +98,7 @@ namespace DevExpress.XtraTab
         public XtraTabControl()
         {
             TabPages = new XtraTabPageCollection(tabs);
-            var close = new Button { Text = "×", Width = 24, Dock = DockStyle.Right };
+            var close = new Button { Text = "×", Size = new Size(22, 20), Location = new Point(Width - 22, 0), Anchor = AnchorStyles.Top | AnchorStyles.Right };
             close.Click += (s, e) =>
             {
                 if (SelectedTabPage != null)
@@ -108,10 +108,12 @@ namespace DevExpress.XtraTab
             {
                 var previous = selected;
                 selected = SelectedTabPage;
-                SelectedPageChanged?.Invoke(this, new TabPageChangedEventArgs(previous, selected));
+                if (selected != null)
+                    SelectedPageChanged?.Invoke(this, new TabPageChangedEventArgs(previous, selected));
             };
             Controls.Add(tabs);
             Controls.Add(close);
+            close.BringToFront();
         }
 
         public XtraTabPageCollection TabPages { get; }

@@ -284,7 +284,7 @@ namespace Sage.PL.Reports
                     repxFile
                     );
 
-                    if (results.Errors.Count > 0)
+                    if (results.Errors.HasErrors)
                     {
                         MessageBox.Show("Błędy w kompilacji. Brak ustawionego źródła danych.");
                     }
