@@ -79,7 +79,7 @@ namespace Sage.PL.Reports.Example
                     break;
                 case "email":
                     mailMode = args[1];
-                    ReportManager.ReportHiddenActions(Parameters(args[2], args.Skip(3)), ReportManager.EnumRepxActions.SENDSAFETYBYEMAIL);
+                    Console.WriteLine("ReportHiddenActions: " + ReportManager.ReportHiddenActions(Parameters(args[2], args.Skip(3)), ReportManager.EnumRepxActions.SENDSAFETYBYEMAIL));
                     break;
                 case "personal-files":
                     ReportKit.SendToPersonalFiles(Parameters(args[1], args.Skip(2)));

@@ -52,13 +52,11 @@ namespace DevExpress.XtraTab
 
     public class TabPageChangedEventArgs : EventArgs
     {
-        public TabPageChangedEventArgs(XtraTabPage prevPage, XtraTabPage page)
+        public TabPageChangedEventArgs(XtraTabPage page)
         {
-            PrevPage = prevPage;
             Page = page;
         }
 
-        public XtraTabPage PrevPage { get; }
         public XtraTabPage Page { get; }
     }
 
@@ -93,7 +91,6 @@ namespace DevExpress.XtraTab
     public class XtraTabControl : UserControl, ISupportInitialize
     {
         readonly TabControl tabs = new TabControl { Dock = DockStyle.Fill };
-        XtraTabPage selected;
 
         public XtraTabControl()
         {
@@ -106,10 +103,8 @@ namespace DevExpress.XtraTab
             };
             tabs.SelectedIndexChanged += (s, e) =>
             {
-                var previous = selected;
-                selected = SelectedTabPage;
-                if (selected != null)
-                    SelectedPageChanged?.Invoke(this, new TabPageChangedEventArgs(previous, selected));
+                if (SelectedTabPage != null)
+                    SelectedPageChanged?.Invoke(this, new TabPageChangedEventArgs(SelectedTabPage));
             };
             Controls.Add(tabs);
             Controls.Add(close);

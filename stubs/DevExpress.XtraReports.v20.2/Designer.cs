@@ -37,12 +37,6 @@ namespace DevExpress.XtraReports.UserDesigner
 
     public class DesignerLoadedEventArgs : EventArgs
     {
-        public DesignerLoadedEventArgs(IDesignerHost designerHost)
-        {
-            DesignerHost = designerHost;
-        }
-
-        public IDesignerHost DesignerHost { get; }
     }
 
     public class CommandExecuteEventArgs : EventArgs
@@ -163,9 +157,8 @@ namespace DevExpress.XtraReports.UserDesigner
         {
             ActiveDesignPanel = new XRDesignPanel(report) { Dock = DockStyle.Fill };
             form.ShowPanel(ActiveDesignPanel);
-            var host = (IDesignerHost)ActiveDesignPanel.GetService(typeof(IDesignerHost));
-            DesignPanelLoaded?.Invoke(ActiveDesignPanel, new DesignerLoadedEventArgs(host));
-            ((FieldListDockPanel)form.DesignDockManager[DesignDockPanelType.FieldList]).UpdateDataSource(host);
+            DesignPanelLoaded?.Invoke(ActiveDesignPanel, new DesignerLoadedEventArgs());
+            ((FieldListDockPanel)form.DesignDockManager[DesignDockPanelType.FieldList]).UpdateDataSource((IDesignerHost)ActiveDesignPanel.GetService(typeof(IDesignerHost)));
             ((PropertyGridDockPanel)form.DesignDockManager[DesignDockPanelType.PropertyGrid]).SelectedObject = report;
         }
 

@@ -169,15 +169,11 @@ namespace DevExpress.XtraReports.UI
         }
     }
 
+    /// <summary>Stands for the print tool of a printer, a device: it keeps nothing here.</summary>
     public class ReportPrintTool
     {
         public ReportPrintTool(XtraReport report, bool createDocument)
         {
-            Report = report;
-            if (createDocument)
-                report.CreateDocument();
         }
-
-        public XtraReport Report { get; }
     }
 }

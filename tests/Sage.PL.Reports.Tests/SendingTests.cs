@@ -183,6 +183,24 @@ namespace Sage.PL.Reports.Tests
         }
 
         [Fact]
+        public void GetMailSecureParameters_asks_the_host_once_until_a_reload_is_requested()
+        {
+            int asked = 0;
+            GetMailSecureParametersEventHandler count = () => { asked++; return null; };
+            ReportParams.GetMailSecureParameters += count;
+            try
+            {
+                ReportKit.GetMailSecureParameters();
+                ReportKit.GetMailSecureParameters();
+                Assert.Equal(1, asked);
+            }
+            finally
+            {
+                ReportParams.GetMailSecureParameters -= count;
+            }
+        }
+
+        [Fact]
         public void Personal_files_and_hsys_receive_each_employees_pdf()
         {
             ReportKit.SendToPersonalFiles(Mode0("pracownik1.json", "pracownik2.json"));

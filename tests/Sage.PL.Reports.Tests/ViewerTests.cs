@@ -28,6 +28,14 @@ namespace Sage.PL.Reports.Tests
         }
 
         [Fact]
+        public void A_report_handed_to_the_viewer_is_shown()
+        {
+            var viewer = new ReportViewer(ReportKit.LoadSingleReport(Mode1()), new ReportParams());
+            using (Show(viewer))
+                Assert.Contains("2, Jan, Nowak", Shown(viewer));
+        }
+
+        [Fact]
         public void A_cached_viewer_keeps_its_document_in_a_folder_of_its_own_until_it_is_disposed()
         {
             ReportParams parameters = Mode1();
