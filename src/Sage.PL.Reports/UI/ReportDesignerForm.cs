@@ -37,6 +37,7 @@ namespace Sage.PL.Reports.UI
                     DynamicCompiledReport.CompiledReport));
             }
         }
+
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             new FormClosingCommandHandler();
