@@ -82,7 +82,12 @@ namespace DevExpress.XtraTab
             return page;
         }
 
-        public void Remove(XtraTabPage page) => tabs.TabPages.Remove(page);
+        /// <summary>Removes the page; Mono's TabControl leaves the page it selects next hidden, so that page is shown.</summary>
+        public void Remove(XtraTabPage page)
+        {
+            tabs.TabPages.Remove(page);
+            tabs.SelectedTab?.Show();
+        }
 
         public IEnumerator GetEnumerator() => tabs.TabPages.GetEnumerator();
     }

@@ -93,6 +93,7 @@ namespace Sage.PL.Reports.Tests
                 Button close = viewer.tab_reports.Controls.OfType<Button>().Single();
                 close.PerformClick();
                 Assert.Equal(0, closed);
+                Assert.True(viewer.tab_reports.SelectedTabPage.Visible);
                 close.PerformClick();
                 Assert.Equal(1, closed);
                 Assert.Equal(0, viewer.tab_reports.TabPages.Count);
