@@ -111,8 +111,8 @@ namespace Sage.PL.Reports.Example
             ReportParams.CheckingPermissionsToHSYS += () => permitted;
             ReportParams.GetEmployeeMail += id =>
             {
-                JObject mail = JArray.Parse(File.ReadAllText(DataFile("poczta.json"))).OfType<JObject>().First(x => (int)x["ID"] == id);
-                return new MailEmployeeParameters() { EmailEmployee = (string)mail["Email"], Password = (string)mail["Haslo"] };
+                JObject mail = JArray.Parse(File.ReadAllText(DataFile("poczta.json"))).OfType<JObject>().FirstOrDefault(x => (int)x["ID"] == id);
+                return mail == null ? new MailEmployeeParameters() : new MailEmployeeParameters() { EmailEmployee = (string)mail["Email"], Password = (string)mail["Haslo"] };
             };
             ReportParams.GetMailSecureParameters += () =>
             {
