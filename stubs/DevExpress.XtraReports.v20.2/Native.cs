@@ -64,9 +64,3 @@ namespace DevExpress.Spreadsheet
     /// <summary>Placeholder: ReportCompiler adds "using DevExpress.Spreadsheet;" to the report code it compiles.</summary>
     public static class NamespacePlaceholder { }
 }
-
-namespace System.Data.DataSetExtensions
-{
-    /// <summary>Placeholder: the report code that ReportCompiler and ReportWithDataSource compile imports this namespace, which no .NET assembly declares.</summary>
-    public static class NamespacePlaceholder { }
-}

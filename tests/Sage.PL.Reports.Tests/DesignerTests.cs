@@ -42,6 +42,27 @@ namespace Sage.PL.Reports.Tests
         }
 
         [Fact]
+        public void A_layout_with_a_sub_report_and_a_script_helper_with_a_using_block_compiles()
+        {
+            string layout = Path.Combine(Work, "ListaSkladnikow.repx");
+            File.WriteAllText(layout, File.ReadAllText(Repx)
+                .Replace("private DevExpress.XtraReports.UI.DetailBand Detail;", "private DevExpress.XtraReports.UI.DetailBand Detail;\n        private DevExpress.XtraReports.UI.DetailReportBand Skladniki;")
+                .Replace("this.Detail.Name = \"Detail\";", "DevExpress.XtraReports.UI.DetailBand skladnikiDetail = new DevExpress.XtraReports.UI.DetailBand();\n            this.Skladniki = new DevExpress.XtraReports.UI.DetailReportBand();\n            this.Detail.Name = \"Detail\";")
+                .Replace("public decimal Wynagrodzenie { get; set; }", "public decimal Wynagrodzenie { get; set; }\\r\\n    public static string Opis(string plik) { using (var czytnik = new System.IO.StreamReader(plik)) return czytnik.ReadToEnd(); }"));
+            ReportOpeningLocation.Path = layout;
+            try
+            {
+                Assert.Equal("Pracownik", new ReportWithDataSource().GetReport(layout).DataSource?.GetType().GetGenericArguments().Single().Name);
+                Assert.Equal("Pracownik", new ReportCompiler().CompileReportCode(true, false).ReportDataSource?.GetType().Name);
+            }
+            finally
+            {
+                ReportOpeningLocation.Path = null;
+            }
+            Assert.Empty(Messages);
+        }
+
+        [Fact]
         public void The_designer_opens_a_report_with_its_fields_refreshes_them_and_deletes_its_temporary_files_on_closing()
         {
             // A PDF export loads System.Memory, whose Span Mono's compiler then warns about while compiling the report.

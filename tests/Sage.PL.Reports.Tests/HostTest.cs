@@ -30,6 +30,7 @@ namespace Sage.PL.Reports.Tests
         protected static readonly List<string> Handed = new List<string>();
 
         protected readonly string Work = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sage-tests-" + Guid.NewGuid())).FullName;
+        readonly Timer messageBoxes = CloseMessageBoxes();
 
         static HostTest()
         {
@@ -61,6 +62,7 @@ namespace Sage.PL.Reports.Tests
 
         public virtual void Dispose()
         {
+            messageBoxes.Dispose();
             Directory.Delete(Work, true);
         }
 
@@ -135,6 +137,22 @@ namespace Sage.PL.Reports.Tests
             form.Show();
             Application.DoEvents();
             return form;
+        }
+
+        /// <summary>Closes the plain message boxes that the library shows, noting their captions.</summary>
+        static Timer CloseMessageBoxes()
+        {
+            var timer = new Timer() { Interval = 200 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+                {
+                    Messages.Add("MessageBox: " + box.Text);
+                    box.Close();
+                }
+            };
+            timer.Start();
+            return timer;
         }
 
         protected static IEnumerable<Control> All(Control control) => new[] { control }.Concat(control.Controls.Cast<Control>().SelectMany(All));

@@ -149,7 +149,6 @@ namespace Sage.PL.Reports
                 {"System", "using System;"},
                 {"System.Windows.Forms"," using System.Windows.Forms;"},
                 {"System.Data", "using System.Data;"},
-                {"System.Data.DataSetExtensions", "using System.Data.DataSetExtensions;"},
                 {"System.Drawing", "using System.Drawing;"},
                 {"System.IO", "using System.IO;"},
                 {"System.Linq", "using System.Linq;"},
@@ -225,8 +224,8 @@ namespace Sage.PL.Reports
 			parameters.GenerateInMemory = true;
 			#endregion
 			#region Zastosowanie referencji wciagnietych w repx
-			System.IO.StreamReader reportBytes = new System.IO.StreamReader(pathToRepx);
-			new XtraReportSymfonia().LoadLayout(reportBytes.BaseStream);
+			using (System.IO.StreamReader reportBytes = new System.IO.StreamReader(pathToRepx))
+				new XtraReportSymfonia().LoadLayout(reportBytes.BaseStream);
 			
 			#endregion
 			Assembly generated = null;
@@ -238,9 +237,9 @@ namespace Sage.PL.Reports
 				{
                     // sprawdzanie zależności
                     string repxFile = reportReader.ReadToEnd();
-                    string findUsings = @"using.*?\;";
+                    string findUsings = @"^\s*using\s[^;(]*;";
                     string resultScriptsSource = report.ScriptsSource;
-                    foreach (var item in Regex.Matches(resultScriptsSource, findUsings))
+                    foreach (var item in Regex.Matches(resultScriptsSource, findUsings, RegexOptions.Multiline))
                     {
                         string item1 = item.ToString();
                         resultScriptsSource = resultScriptsSource.Replace(item1.ToString(), "");

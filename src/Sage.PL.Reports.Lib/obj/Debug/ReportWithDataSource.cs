@@ -67,7 +67,8 @@ namespace Sage.PL.Reports
 
             for (int i = 0; i < list1.Count; i++)
             {
-                sb.Append(list1[i].TrimEnd(';')).Append(list2[i]).AppendLine();
+                string type = list1[i].Split(' ')[1];
+                sb.Append(list1[i].TrimEnd(';')).Append(list2.Find(c => c.StartsWith(" = new " + type + "(")) ?? ";").AppendLine();
             }
             string repxCode = sb.ToString();
             string reportName = reportZСodeBehind.Name;
@@ -77,10 +78,10 @@ namespace Sage.PL.Reports
 
             string scriptCode = reportZСodeBehind.ScriptsSource;
             //Clear usings
-            string usingpatern = "using.*?;";
+            string usingpatern = @"^\s*using\s[^;(]*;";
             System.Text.RegularExpressions.MatchCollection mscriptusings =
             System.Text.RegularExpressions.Regex.Matches(scriptCode, usingpatern,
-            System.Text.RegularExpressions.RegexOptions.Singleline);
+            System.Text.RegularExpressions.RegexOptions.Multiline);
             foreach (var item in mscriptusings)
             {
                 scriptCode = scriptCode.Replace(item.ToString(), "");
@@ -90,7 +91,6 @@ namespace Sage.PL.Reports
             using System;
             using System.Windows.Forms;
             using System.Data;
-            using System.Data.DataSetExtensions;
             using System.Drawing;
             using System.IO;
             using System.Linq;
