@@ -185,6 +185,11 @@ namespace Sage.PL.Reports
                 }
 
                 ExportFile(report, exportCommand, dialog.FileName);
+
+                //To prev settings
+                report.PrintingSystem.ExportOptions.PrintPreview.SaveMode = prevSaveMode;
+                report.PrintingSystem.ExportOptions.PrintPreview.DefaultDirectory = prevDir;
+                report.PrintingSystem.ExportOptions.PrintPreview.DefaultFileName = prevFileName;
             }
         }
 
@@ -202,7 +207,7 @@ namespace Sage.PL.Reports
                 report.PrintingSystem.ExportOptions.PrintPreview.SaveMode = SaveMode.UsingDefaultPath;
                 report.PrintingSystem.ExportOptions.PrintPreview.ActionAfterExport = action;
 
-                new ReportPrintTool(report, false);
+                ExportFile(report, PrintingSystemCommand.None, fileName, action);
 
                 //To prev settings
                 report.PrintingSystem.ExportOptions.PrintPreview.SaveMode = prevSaveMode;
@@ -330,6 +335,10 @@ namespace Sage.PL.Reports
                 {
                     report.ExportToXlsx(fileName);
                 }
+                else if (fileExt.ToLower() == ".html" || fileExt.ToLower() == ".htm")
+                {
+                    report.ExportToHtml(fileName);
+                }
             }
         }
 
@@ -356,7 +365,7 @@ namespace Sage.PL.Reports
                     string defaultDir = parameters.ExportPath;
                     string defaultFileName = GenerateDefaultFileName(report, parameters, false) + "." + fileExtension;
                     string directory = Path.Combine(defaultDir, defaultFileName);
-                    if (System.IO.Directory.Exists(directory))
+                    if (System.IO.Directory.Exists(defaultDir))
                     {
                         return directory;
                     }
@@ -736,7 +745,10 @@ namespace Sage.PL.Reports
 
                     string fileIdentifier;
 
-                    GetRaportFromParams(parameters, i, out report, out repParams, out fileIdentifier);
+                    if (!GetRaportFromParams(parameters, i, out report, out repParams, out fileIdentifier))
+                    {
+                        continue;
+                    }
 
                     string msg = null;
 
@@ -968,7 +980,7 @@ namespace Sage.PL.Reports
 
                             if (string.IsNullOrEmpty(reportParams.MailEmployeeParameters.Password))
                             {
-                                return;
+                                continue;
                             }
 
                             ReportKit.AddPasswordToPdfReport(ref report, reportParams);
@@ -1092,7 +1104,7 @@ namespace Sage.PL.Reports
 
                                 if (string.IsNullOrEmpty(reportParams.MailEmployeeParameters.Password))
                                 {
-                                    return;
+                                    continue;
                                 }
 
                                 ReportKit.AddPasswordToPdfReport(ref report, reportParams);
@@ -1217,7 +1229,7 @@ namespace Sage.PL.Reports
 
                                 if (string.IsNullOrEmpty(reportParams.MailEmployeeParameters.Password))
                                 {
-                                    return;
+                                    continue;
                                 }
 
                                 ReportKit.AddPasswordToPdfReport(ref report, reportParams);
@@ -1489,6 +1501,7 @@ namespace Sage.PL.Reports
                     {
                         DevExpress.XtraEditors.XtraMessageBox.Show($"{errorMessage}", "", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
+                    mail?.Dispose();
                     return;
                 }
 
@@ -1534,6 +1547,7 @@ namespace Sage.PL.Reports
                         }
                     }
                 }
+                mail.Dispose();
             }
         }
     }

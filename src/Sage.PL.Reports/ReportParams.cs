@@ -73,6 +73,7 @@ namespace Sage.PL.Reports
             RaportName = source.RaportName;
             FileIdentifiers = source.FileIdentifiers;
             MailSecureParameters = source.MailSecureParameters;
+            EmailOptions = source.EmailOptions;
             DigitalSignatureSettings = source.DigitalSignatureSettings;
             if (copyEmployeeData)
             {
@@ -85,6 +86,7 @@ namespace Sage.PL.Reports
                 viewControlParametr = source.viewControlParametr;
                 PathsAndNamesDict = new List<PathsAndNames>(source.PathsAndNamesDict);
                 MailEmployeeParameters = source.MailEmployeeParameters;
+                MailAttachmentPath = source.MailAttachmentPath;
             }
         }
 

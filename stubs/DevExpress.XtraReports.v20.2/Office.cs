@@ -60,7 +60,7 @@ namespace DevExpress.Pdf
 
         public void CreateEmptyDocument(string path) => Document = new PdfDocument();
 
-        public void LoadDocument(string path)
+        public void LoadDocument(string path, bool detachStream)
         {
             using (var stream = new MemoryStream(File.ReadAllBytes(path)))
                 LoadDocument(stream, true);

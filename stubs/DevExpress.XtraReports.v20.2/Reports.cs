@@ -74,6 +74,7 @@ namespace DevExpress.XtraReports.UI
         public void ExportToRtf(Stream stream, RtfExportOptions options) => ExportToRtf(stream);
         public void ExportToRtf(string path, RtfExportOptions options) => PrintingSystem.Export(DocumentKind.Rtf, path);
         public void ExportToHtml(Stream stream) => PrintingSystem.ExportToHtml(stream);
+        public void ExportToHtml(string path) => PrintingSystem.Export(DocumentKind.Html, path);
         public void ExportToDocx(Stream stream) => PrintingSystem.ExportToDocx(stream);
         public void ExportToDocx(Stream stream, DocxExportOptions options) => ExportToDocx(stream);
         public void ExportToDocx(string path, DocxExportOptions options) => PrintingSystem.Export(DocumentKind.Docx, path);
@@ -166,14 +167,6 @@ namespace DevExpress.XtraReports.UI
             for (int i = 0; i < lines.Count; i += LinesPerPage)
                 document.Pages.Add(lines.Skip(i).Take(LinesPerPage).ToList());
             return document;
-        }
-    }
-
-    /// <summary>Stands for the print tool of a printer, a device: it keeps nothing here.</summary>
-    public class ReportPrintTool
-    {
-        public ReportPrintTool(XtraReport report, bool createDocument)
-        {
         }
     }
 }

@@ -41,6 +41,32 @@ namespace Sage.PL.Reports.Tests
         }
 
         [Fact]
+        public void A_single_report_without_employee_ids_is_opened_after_its_docx_export()
+        {
+            ReportParams parameters = Mode1();
+            parameters.EmployeeIDs = null;
+            parameters.Nazwa_pliku_wynikowego = Path.Combine(Work, "lista.docx");
+
+            ReportManager.ReportHiddenActions(parameters, EnumRepxActions.EXPORTDOCX);
+
+            // Windows opens the file; Mono refuses Process.Start on a document (see README).
+            Assert.Equal(new[] { "Access denied" }, Messages);
+        }
+
+        [Fact]
+        public void ExportFile_writes_the_file_that_its_name_asks_for()
+        {
+            XtraReportSymfonia report = ReportKit.LoadSingleReport(Mode1());
+            string pdf = Path.Combine(Work, "lista.pdf"), html = Path.Combine(Work, "lista.html");
+
+            ReportKit.ExportFile(report, pdf, ActionAfterExport.None);
+            ReportKit.ExportFile(report, PrintingSystemCommand.ExportHtm, html);
+
+            Assert.Contains("2, Jan, Nowak", Text(pdf));
+            Assert.Contains("2, Jan, Nowak", File.ReadAllText(html));
+        }
+
+        [Fact]
         public void A_licensed_report_has_no_watermark_and_the_cache_folder_is_removed()
         {
             ReportParams parameters = Mode1();

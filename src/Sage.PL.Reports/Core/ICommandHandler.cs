@@ -12,7 +12,7 @@ namespace Sage.PL.Reports
 {
     public class OpenReportCommandHandler : ICommandHandler
     {
-        XRDesignForm form = new XRDesignForm();
+        XRDesignForm form;
         ReportCompiler rc = new ReportCompiler();
         ReportObjects ro = new ReportObjects();
         public OpenReportCommandHandler(XRDesignForm form)
@@ -61,6 +61,7 @@ namespace Sage.PL.Reports
                     MessageBox.Show("Bład otwarcia pliku\n" + ex.Message);
                 }                
             }
+            ofd.Dispose();
         }
     }
 }

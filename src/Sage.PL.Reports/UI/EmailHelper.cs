@@ -124,8 +124,8 @@ namespace Sage.PL.Reports.UI
 					string currentDirectory = Directory.GetCurrentDirectory();					
 					try
 					{
-						System.Windows.Forms.Control control = new Control();
-						base.SendViaMAPI(files, options, control.Handle);
+						using (System.Windows.Forms.Control control = new Control())
+							base.SendViaMAPI(files, options, control.Handle);
 					}
 					finally
 					{

@@ -39,7 +39,7 @@ namespace Sage.PL.Reports
                 }
                 else
                 {
-                    processor.LoadDocument(path);
+                    processor.LoadDocument(path, true);
                 }
                 processor.AppendDocument(stream);
                 processor.SaveDocument(path);

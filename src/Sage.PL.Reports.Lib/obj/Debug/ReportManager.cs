@@ -61,6 +61,7 @@ namespace Sage.PL.Reports
 
 
                 }
+                key.Close();
             }
             catch (Exception)
             {
@@ -263,6 +264,7 @@ namespace Sage.PL.Reports
         {
             ReportDesignerForm form = new ReportDesignerForm();
             form.ShowDialog();
+            form.Dispose();
         }
         public void ShowDesigner(XtraReportSymfonia report)
         {
@@ -272,6 +274,7 @@ namespace Sage.PL.Reports
                 form.OpenReport(report);
                 form.ShowDialog();
             }
+            form.Dispose();
         }
 
         public List<string> ReportXmls = new List<string>();
@@ -315,7 +318,7 @@ namespace Sage.PL.Reports
 
 
 
-                                if (parameters.EmployeeIDs.Length < 2)
+                                if (parameters.EmployeeIDs == null || parameters.EmployeeIDs.Length < 2)
                                 {
                                     System.Diagnostics.Process.Start(filePath);
                                 }
