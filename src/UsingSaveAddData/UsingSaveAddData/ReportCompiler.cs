@@ -141,6 +141,9 @@ namespace Sage.PL.Reports
             return null;
         }
 
+        //Dyrektywa using na początku wiersza skryptu (nie instrukcja using (...)).
+        internal const string UsingDirectivePattern = @"^\s*using\s[^;(]*;";
+
         //Dyrektywy using dopisywane do kodu kompilowanego raportu.
         private Dictionary<string, string> DependenceListAddToRepx()
         {
@@ -237,7 +240,7 @@ namespace Sage.PL.Reports
 				{
                     // sprawdzanie zależności
                     string repxFile = reportReader.ReadToEnd();
-                    string findUsings = @"^\s*using\s[^;(]*;";
+                    string findUsings = UsingDirectivePattern;
                     string resultScriptsSource = report.ScriptsSource;
                     foreach (var item in Regex.Matches(resultScriptsSource, findUsings, RegexOptions.Multiline))
                     {

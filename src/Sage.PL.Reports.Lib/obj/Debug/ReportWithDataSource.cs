@@ -78,7 +78,7 @@ namespace Sage.PL.Reports
 
             string scriptCode = reportZСodeBehind.ScriptsSource;
             //Clear usings
-            string usingpatern = @"^\s*using\s[^;(]*;";
+            string usingpatern = ReportCompiler.UsingDirectivePattern;
             System.Text.RegularExpressions.MatchCollection mscriptusings =
             System.Text.RegularExpressions.Regex.Matches(scriptCode, usingpatern,
             System.Text.RegularExpressions.RegexOptions.Multiline);
