@@ -20,7 +20,7 @@ namespace Sage.PL.Reports
 	{
 		#region private members
 
-        internal Dictionary<string, string> PreapareDependecList(XtraReportSymfonia report)
+        internal Dictionary<string, string> PrepareDependenceList(XtraReportSymfonia report)
         {
             ReferenceCollection ReferencedAssemblies = new ReferenceCollection();
             ReferencedAssemblies.AddRange(CompilerReferences.XtraReportsRefs.ToArray());
@@ -40,10 +40,10 @@ namespace Sage.PL.Reports
 
                         string assemblyName = item.GetName().Name;
 
-                        string lapisChecker = "";
-                        if (result.TryGetValue(assemblyName, out lapisChecker))
+                        string existingLocation = "";
+                        if (result.TryGetValue(assemblyName, out existingLocation))
                         {
-                            DateTime oldAssemblyDate = File.GetLastWriteTime(lapisChecker);
+                            DateTime oldAssemblyDate = File.GetLastWriteTime(existingLocation);
                             DateTime newAssemblyDate = File.GetLastWriteTime(item.Location);
                             if (oldAssemblyDate > newAssemblyDate)
                             {
@@ -217,7 +217,7 @@ namespace Sage.PL.Reports
 			#region Ustawienia dla CompilerParameters
 			CompilerParameters parameters = new CompilerParameters();
             //Pobranie dependeciList z metoody
-            var dependenceList = PreapareDependecList(report);
+            var dependenceList = PrepareDependenceList(report);
             //Dodanie referencji
 			parameters.ReferencedAssemblies.AddRange(dependenceList.Values.ToArray());
             Dictionary<string, string> repxDependenceList = DependenceListAddToRepx();

@@ -73,7 +73,7 @@ namespace Sage.PL.Reports
         {
             LoadMapiAssembly();
             ReportCompiler compiler = new ReportCompiler();
-            compiler.PreapareDependecList(null);
+            compiler.PrepareDependenceList(null);
             
             XtraReportSymfonia report = new XtraReportSymfonia();
             using (MemoryStream ms = new MemoryStream())

@@ -20,9 +20,9 @@ namespace Sage.PL.Reports
 
             //Dodaj przykładowy tag
             tagi.Add("Stopka testowa firmy Sage Polska");
-            XtraReportSymfonia reportZСodeBehind = new XtraReportSymfonia();
-            reportZСodeBehind.LoadLayout(designerPath);
-            reportZСodeBehind.Tag = tagi;
+            XtraReportSymfonia reportZCodeBehind = new XtraReportSymfonia();
+            reportZCodeBehind.LoadLayout(designerPath);
+            reportZCodeBehind.Tag = tagi;
 
             string repxFile = string.Empty;
 
@@ -40,49 +40,49 @@ namespace Sage.PL.Reports
             }
 
             
-            List<string> list1 = new List<string>();
-            List<string> list2 = new List<string>();
-            string patern = "private DevExpress.XtraReports.UI.*?;";
-            string patern2 = " = new DevExpress.XtraReports.UI.*?();";
+            List<string> fieldDeclarations = new List<string>();
+            List<string> fieldInitializers = new List<string>();
+            string fieldDeclarationPattern = "private DevExpress.XtraReports.UI.*?;";
+            string fieldInitializerPattern = " = new DevExpress.XtraReports.UI.*?();";
 
-            System.Text.RegularExpressions.MatchCollection m =
-            System.Text.RegularExpressions.Regex.Matches(repxFile, patern,
+            System.Text.RegularExpressions.MatchCollection fieldDeclarationMatches =
+            System.Text.RegularExpressions.Regex.Matches(repxFile, fieldDeclarationPattern,
             System.Text.RegularExpressions.RegexOptions.Singleline);
 
-            System.Text.RegularExpressions.MatchCollection m2 =
-            System.Text.RegularExpressions.Regex.Matches(repxFile, patern2,
+            System.Text.RegularExpressions.MatchCollection fieldInitializerMatches =
+            System.Text.RegularExpressions.Regex.Matches(repxFile, fieldInitializerPattern,
             System.Text.RegularExpressions.RegexOptions.Singleline);
-            foreach (var item in m)
+            foreach (var item in fieldDeclarationMatches)
             {
-                list1.Add(item.ToString());
+                fieldDeclarations.Add(item.ToString());
             }
-            foreach (var item in m2)
+            foreach (var item in fieldInitializerMatches)
             {
-                list2.Add(item.ToString());
+                fieldInitializers.Add(item.ToString());
             }
-            list1.Sort();
-            list2.Sort();
+            fieldDeclarations.Sort();
+            fieldInitializers.Sort();
 
             var sb = new System.Text.StringBuilder();
 
-            for (int i = 0; i < list1.Count; i++)
+            for (int i = 0; i < fieldDeclarations.Count; i++)
             {
-                string type = list1[i].Split(' ')[1];
-                sb.Append(list1[i].TrimEnd(';')).Append(list2.Find(c => c.StartsWith(" = new " + type + "(")) ?? ";").AppendLine();
+                string type = fieldDeclarations[i].Split(' ')[1];
+                sb.Append(fieldDeclarations[i].TrimEnd(';')).Append(fieldInitializers.Find(c => c.StartsWith(" = new " + type + "(")) ?? ";").AppendLine();
             }
             string repxCode = sb.ToString();
-            string reportName = reportZСodeBehind.Name;
+            string reportName = reportZCodeBehind.Name;
            
 
 
 
-            string scriptCode = reportZСodeBehind.ScriptsSource;
+            string scriptCode = reportZCodeBehind.ScriptsSource;
             //Clear usings
             string usingpatern = ReportCompiler.UsingDirectivePattern;
-            System.Text.RegularExpressions.MatchCollection mscriptusings =
+            System.Text.RegularExpressions.MatchCollection scriptUsingMatches =
             System.Text.RegularExpressions.Regex.Matches(scriptCode, usingpatern,
             System.Text.RegularExpressions.RegexOptions.Multiline);
-            foreach (var item in mscriptusings)
+            foreach (var item in scriptUsingMatches)
             {
                 scriptCode = scriptCode.Replace(item.ToString(), "");
             }
@@ -201,39 +201,39 @@ namespace Sage.PL.Reports
             else
             {
                 Assembly assembly = compilerResults.CompiledAssembly;
-                object attrctor = null;
+                object dataSourceItem = null;
 
 
                 foreach (var type in assembly.GetTypes())
                 {
-                    List<CustomAttributeData> attrList_MySet = new List<CustomAttributeData>(type.GetCustomAttributesData());
+                    List<CustomAttributeData> attributes = new List<CustomAttributeData>(type.GetCustomAttributesData());
 
-                    if (attrList_MySet.Count > 0)
+                    if (attributes.Count > 0)
                     {
-                        CustomAttributeData firstAttr = attrList_MySet[0];
+                        CustomAttributeData firstAttr = attributes[0];
                         string attrAttributeTypeFullName = ((Type)firstAttr.GetType().GetProperty("AttributeType").GetValue(firstAttr, null)).FullName;
-                        object constuctorInstance = firstAttr.ConstructorArguments[0].Value;
+                        object constructorArgument = firstAttr.ConstructorArguments[0].Value;
 
-                        if (attrAttributeTypeFullName.Contains("DataSourceDefinition") && constuctorInstance is Type)
+                        if (attrAttributeTypeFullName.Contains("DataSourceDefinition") && constructorArgument is Type)
                         {
-                            attrctor = Activator.CreateInstance(constuctorInstance as Type);
+                            dataSourceItem = Activator.CreateInstance(constructorArgument as Type);
                             break;
                         }
 
                     }
                 }
-                if (attrctor != null)
+                if (dataSourceItem != null)
                 {
-                    Type attrType = attrctor.GetType();
+                    Type attrType = dataSourceItem.GetType();
                     Type listType = typeof(List<>).MakeGenericType(attrType);
-                    reportZСodeBehind.DataSource = Activator.CreateInstance(listType);
+                    reportZCodeBehind.DataSource = Activator.CreateInstance(listType);
                 }
                 else
                 {
 
                     System.Windows.Forms.MessageBox.Show("Brak źródła danych");
                 }
-                return reportZСodeBehind;
+                return reportZCodeBehind;
             };
 
 
