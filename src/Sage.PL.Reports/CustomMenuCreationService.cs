@@ -89,7 +89,7 @@ namespace Sage.PL.Reports
                     {
                         if (band.GetType() == typeof(DetailReportBand))
                         {
-                            DetailReportsMembers.DataMemebrs.Add(band as DetailReportBand, (band as DetailReportBand).DataMember.ToString());
+                            DetailReportsMembers.DataMemebrs.Add(band as DetailReportBand, (band as DetailReportBand).DataMember);
                         }
                     }
                     IDesignerHost host = (IDesignerHost)active.GetService(typeof(IDesignerHost));

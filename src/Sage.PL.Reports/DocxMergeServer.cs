@@ -23,7 +23,7 @@ namespace Sage.PL.Reports
             }
             else
             {
-                documentServer.Document.AppendText(((char)12).ToString());
+                documentServer.Document.AppendText("\f");
                 documentServer.Document.AppendDocumentContent(stream, DocumentFormat.OpenXml);
             }
         }

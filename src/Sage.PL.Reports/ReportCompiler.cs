@@ -245,7 +245,7 @@ namespace Sage.PL.Reports
                     foreach (var item in Regex.Matches(resultScriptsSource, findUsings, RegexOptions.Multiline))
                     {
                         string item1 = item.ToString();
-                        resultScriptsSource = resultScriptsSource.Replace(item1.ToString(), "");
+                        resultScriptsSource = resultScriptsSource.Replace(item1, "");
                         repxFile = item1 + "\n" + repxFile;
                         item1 = item1.Replace("using", " ").Replace(";", " ").Trim();
                         if (!repxDependenceList.ContainsKey(item1))

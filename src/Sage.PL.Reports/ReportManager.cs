@@ -339,15 +339,15 @@ namespace Sage.PL.Reports
                             {
                                 exportPdfHybridNkpCacheFilesPath = System.IO.Path.GetTempPath() + "\\cache" + System.IO.Path.GetRandomFileName();
                                 CachedReportSource src = new CachedReportSource(report, new FileDocumentStorage(exportPdfHybridNkpCacheFilesPath));
-                                (src as CachedReportSource).Report = report;
-                                (src as CachedReportSource).CreateDocument();
+                                src.Report = report;
+                                src.CreateDocument();
 
-                                (src as CachedReportSource).PrintingSystem.ExportOptions.Pdf.PasswordSecurityOptions.OpenPassword = "";
-                                (src as CachedReportSource).PrintingSystem.ExportOptions.Pdf.SignatureOptions.Certificate = null;
+                                src.PrintingSystem.ExportOptions.Pdf.PasswordSecurityOptions.OpenPassword = "";
+                                src.PrintingSystem.ExportOptions.Pdf.SignatureOptions.Certificate = null;
 
                                 if (!String.IsNullOrEmpty(filePath))
                                 {
-                                    (src as CachedReportSource).PrintingSystem.ExportToPdf(filePath);
+                                    src.PrintingSystem.ExportToPdf(filePath);
                                 }
 
                                 if (exportPdfHybridNkpCacheFilesPath != null && Directory.Exists(exportPdfHybridNkpCacheFilesPath))

@@ -36,7 +36,7 @@ namespace Sage.PL.Reports
             catch (Exception ex)
             {
 
-                System.Windows.Forms.MessageBox.Show(ex.Message.ToString());
+                System.Windows.Forms.MessageBox.Show(ex.Message);
             }
 
             
@@ -211,7 +211,7 @@ namespace Sage.PL.Reports
                     if (attributes.Count > 0)
                     {
                         CustomAttributeData firstAttr = attributes[0];
-                        string attrAttributeTypeFullName = ((Type)firstAttr.GetType().GetProperty("AttributeType").GetValue(firstAttr, null)).FullName;
+                        string attrAttributeTypeFullName = firstAttr.AttributeType.FullName;
                         object constructorArgument = firstAttr.ConstructorArguments[0].Value;
 
                         if (attrAttributeTypeFullName.Contains("DataSourceDefinition") && constructorArgument is Type)

@@ -69,7 +69,7 @@ namespace Sage.PL.Reports.UI
                     {
                         if (control is ReportViewer)
                         {
-                            (control as ReportViewer).Dispose();
+                            control.Dispose();
                         }
                     }                    
                 }
