@@ -77,8 +77,7 @@ namespace Sage.PL.Reports
                 FieldListDockPanel list = (FieldListDockPanel)frm.DesignDockManager[DesignDockPanelType.FieldList];
 
                 ReportCompiler rc = new ReportCompiler();
-                ReportObjects ro = new ReportObjects();
-                ro = rc.CompileReportCode(false, false, null, null, ActiveReport, null);
+                ReportObjects ro = rc.CompileReportCode(false, false, null, null, ActiveReport, null);
                 if (ro.ReportDataSource != null)
                 {
                     var xtype = ro.ReportDataSource.GetType();

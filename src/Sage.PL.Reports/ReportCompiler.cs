@@ -177,18 +177,14 @@ namespace Sage.PL.Reports
         public ReportObjects CompileReportCode(bool startCompilation, bool forPreview, string reportRepxName = null, string xmlDataFile = null, XtraReportSymfonia reportObject = null, ReportParams rParams = null)
 		{
 			ReportObjects reportObjects = new ReportObjects();
-			string assemblyPath = string.Empty;
             List<string> reportName = new List<string>();
             string pathToRepx = string.Empty;
-			string assemblyName = string.Empty;
             XtraReportSymfonia report;
             if (reportObject == null) report = new XtraReportSymfonia();
             else report = reportObject;
 			//Przy reczynym layoucie startCompilation = true - zostaje skompilowany Raport Symfonia z domyslnego
 			if (startCompilation)
 			{
-                reportName = new List<string>();
-                string reportFile = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 pathToRepx = ReportOpeningLocation.Path;
                 if (pathToRepx == null && rParams != null)
                 {
@@ -221,7 +217,6 @@ namespace Sage.PL.Reports
             //Dodanie referencji
 			parameters.ReferencedAssemblies.AddRange(dependenceList.Values.ToArray());
             Dictionary<string, string> repxDependenceList = DependenceListAddToRepx();
-			List<AssemblyName> usedCompilerReferences = new List<AssemblyName>();
 			parameters.WarningLevel = 1;
 			parameters.GenerateExecutable = false;
 			parameters.GenerateInMemory = true;
@@ -240,9 +235,8 @@ namespace Sage.PL.Reports
 				{
                     // sprawdzanie zależności
                     string repxFile = reportReader.ReadToEnd();
-                    string findUsings = UsingDirectivePattern;
                     string resultScriptsSource = report.ScriptsSource;
-                    foreach (var item in Regex.Matches(resultScriptsSource, findUsings, RegexOptions.Multiline))
+                    foreach (var item in Regex.Matches(resultScriptsSource, UsingDirectivePattern, RegexOptions.Multiline))
                     {
                         string item1 = item.ToString();
                         resultScriptsSource = resultScriptsSource.Replace(item1, "");
@@ -299,17 +293,15 @@ namespace Sage.PL.Reports
 			}
             #endregion
             #region Przypisanie atrybutow
-            var assembly = generated;
 			bool processClasses = false;
-            List<object> usedCustomStrategies = new List<object>();
             
 			try
 			{
-				if (assembly != null)
+				if (generated != null)
 				{
                     if (!forPreview)
                     {
-                        foreach (Type type in assembly.GetTypes())
+                        foreach (Type type in generated.GetTypes())
                         {
                             foreach (Type nt in type.GetNestedTypes())
                             {
@@ -336,7 +328,7 @@ namespace Sage.PL.Reports
                                 break;
                         }
                     }
-                    foreach (Type type in assembly.GetTypes())
+                    foreach (Type type in generated.GetTypes())
                     {
                         foreach (Type nt in type.GetNestedTypes())
                         {

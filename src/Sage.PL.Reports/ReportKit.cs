@@ -32,7 +32,6 @@ namespace Sage.PL.Reports
         {
             try
             {
-                X509Certificate2 certificate = new X509Certificate2();
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.OpenExistingOnly);
                 X509Certificate2Collection col = store.Certificates;
@@ -63,7 +62,6 @@ namespace Sage.PL.Reports
         {
             try
             {
-                X509Certificate2 certificate = new X509Certificate2();
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.OpenExistingOnly);
                 X509Certificate2Collection col = store.Certificates;
@@ -75,7 +73,7 @@ namespace Sage.PL.Reports
                     throw new Exception(Resources.PdfDigitalSignatureError);
                 }
 
-                certificate = toFind[0];
+                X509Certificate2 certificate = toFind[0];
 
                 report.PrintingSystem.ExportOptions.Pdf.SignatureOptions.ContactInfo = Sage.PL.Reports.Properties.Settings.Default.PdfDigitalSignatureContact;
                 report.PrintingSystem.ExportOptions.Pdf.SignatureOptions.Location = Sage.PL.Reports.Properties.Settings.Default.PdfDigitalSignatureLocation;
@@ -93,7 +91,6 @@ namespace Sage.PL.Reports
         {
             try
             {
-                X509Certificate2 certificate = new X509Certificate2();
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.OpenExistingOnly);
                 X509Certificate2Collection col = store.Certificates;
@@ -105,7 +102,7 @@ namespace Sage.PL.Reports
                     throw new Exception(Resources.PdfDigitalSignatureError);
                 }
 
-                certificate = toFind[0];
+                X509Certificate2 certificate = toFind[0];
 
                 report.ExportOptions.Pdf.SignatureOptions.ContactInfo = Sage.PL.Reports.Properties.Settings.Default.PdfDigitalSignatureContact;
                 report.ExportOptions.Pdf.SignatureOptions.Location = Sage.PL.Reports.Properties.Settings.Default.PdfDigitalSignatureLocation;
@@ -675,8 +672,6 @@ namespace Sage.PL.Reports
 
                 for (int i = 0; i < iteration; i++)
                 {
-                    XtraReportSymfonia report = new XtraReportSymfonia();
-
                     ReportParams repParams = new ReportParams(parameters, false)
                     {
                         FilesList = new List<string>() { parameters.FilesList[i] },
@@ -685,7 +680,7 @@ namespace Sage.PL.Reports
                         PathsAndNamesDict = new List<PathsAndNames>() { new PathsAndNames() { Path = parameters.FilesList[i], Name = parameters.TabNames[i] } }
                     };
 
-                    report = LoadSingleReport(repParams);
+                    XtraReportSymfonia report = LoadSingleReport(repParams);
 
                     report.ExportOptions.Pdf.PasswordSecurityOptions.OpenPassword = string.Empty;
                     report.ExportOptions.Pdf.SignatureOptions.Certificate = null;
@@ -815,7 +810,6 @@ namespace Sage.PL.Reports
 
             if (reportParams != null)
             {
-                report = new XtraReportSymfonia();
                 report = LoadSingleReport(reportParams);
 
                 report.ExportOptions.Pdf.PasswordSecurityOptions.OpenPassword = string.Empty;
@@ -881,8 +875,6 @@ namespace Sage.PL.Reports
 
                         EmailsToSendCounter--;
 
-                        XtraReportSymfonia report = new XtraReportSymfonia();
-
                         ReportParams reportParams = new ReportParams(parameters, false)
                         {
                             FilesList = new List<string>() { parameters.FilesList[i] },
@@ -891,7 +883,7 @@ namespace Sage.PL.Reports
                             PathsAndNamesDict = new List<PathsAndNames>() { new PathsAndNames() { Path = parameters.FilesList[i], Name = parameters.TabNames[i] } }
                         };
 
-                        report = LoadSingleReport(reportParams);
+                        XtraReportSymfonia report = LoadSingleReport(reportParams);
 
                         if (report.DataSource == null && File.Exists(parameters.FilesList[i]))
                         {
@@ -1025,7 +1017,6 @@ namespace Sage.PL.Reports
 
                             EmailsToSendCounter--;
 
-                            XtraReportSymfonia report = new XtraReportSymfonia();
                             ReportParams reportParams = new ReportParams(parameters, false);
                             List<object> tmp = new List<object>();
                             tmp.Add(list[i]);
@@ -1033,7 +1024,7 @@ namespace Sage.PL.Reports
                             reportParams.EmployeeName = parameters.TabNames[i];
                             reportParams.EmployeeID = parameters.EmployeeIDs[i];
 
-                            report = LoadSingleReport(reportParams);
+                            XtraReportSymfonia report = LoadSingleReport(reportParams);
 
                             report.ExportOptions.Pdf.PasswordSecurityOptions.OpenPassword = string.Empty;
                             report.ExportOptions.Pdf.SignatureOptions.Certificate = null;
@@ -1150,7 +1141,6 @@ namespace Sage.PL.Reports
 
                             EmailsToSendCounter--;
 
-                            XtraReportSymfonia report = new XtraReportSymfonia();
                             ReportParams reportParams = new ReportParams(parameters, false)
                             {
                                 viewControlParametr = list[i],
@@ -1158,7 +1148,7 @@ namespace Sage.PL.Reports
                                 EmployeeID = parameters.EmployeeIDs[i]
                             };
 
-                            report = LoadSingleReport(reportParams);
+                            XtraReportSymfonia report = LoadSingleReport(reportParams);
 
                             report.ExportOptions.Pdf.PasswordSecurityOptions.OpenPassword = string.Empty;
                             report.ExportOptions.Pdf.SignatureOptions.Certificate = null;

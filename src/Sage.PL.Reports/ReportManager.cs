@@ -288,7 +288,7 @@ namespace Sage.PL.Reports
         {
             try
             {
-                XtraReportSymfonia report = new XtraReportSymfonia();
+                XtraReportSymfonia report;
 
                 switch (action)
                 {

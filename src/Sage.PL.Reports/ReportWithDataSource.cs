@@ -78,9 +78,8 @@ namespace Sage.PL.Reports
 
             string scriptCode = reportZCodeBehind.ScriptsSource;
             //Clear usings
-            string usingpatern = ReportCompiler.UsingDirectivePattern;
             System.Text.RegularExpressions.MatchCollection scriptUsingMatches =
-            System.Text.RegularExpressions.Regex.Matches(scriptCode, usingpatern,
+            System.Text.RegularExpressions.Regex.Matches(scriptCode, ReportCompiler.UsingDirectivePattern,
             System.Text.RegularExpressions.RegexOptions.Multiline);
             foreach (var item in scriptUsingMatches)
             {

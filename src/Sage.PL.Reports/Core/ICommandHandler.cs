@@ -13,8 +13,6 @@ namespace Sage.PL.Reports
     public class OpenReportCommandHandler : ICommandHandler
     {
         XRDesignForm form;
-        ReportCompiler rc = new ReportCompiler();
-        ReportObjects ro = new ReportObjects();
         public OpenReportCommandHandler(XRDesignForm form)
         {
             this.form = form;
@@ -41,7 +39,7 @@ namespace Sage.PL.Reports
             {
                 ReportOpeningLocation.Path = ofd.FileName;
                 ReportCompiler rc = new ReportCompiler();
-                ReportObjects ro = new ReportObjects();
+                ReportObjects ro;
                 try
                 {
                     ro = rc.CompileReportCode(true, false, null, null, null, null);

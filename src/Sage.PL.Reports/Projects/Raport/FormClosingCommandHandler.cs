@@ -23,7 +23,7 @@ namespace Sage.PL.Reports
                 }
                 RepxTemp.AllTemps.Clear();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
