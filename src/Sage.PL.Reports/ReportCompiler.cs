@@ -238,17 +238,17 @@ namespace Sage.PL.Reports
                     string resultScriptsSource = report.ScriptsSource;
                     foreach (var item in Regex.Matches(resultScriptsSource, UsingDirectivePattern, RegexOptions.Multiline))
                     {
-                        string item1 = item.ToString();
-                        resultScriptsSource = resultScriptsSource.Replace(item1, "");
-                        repxFile = item1 + "\n" + repxFile;
-                        item1 = item1.Replace("using", " ").Replace(";", " ").Trim();
-                        if (!repxDependenceList.ContainsKey(item1))
+                        string usingNamespace = item.ToString();
+                        resultScriptsSource = resultScriptsSource.Replace(usingNamespace, "");
+                        repxFile = usingNamespace + "\n" + repxFile;
+                        usingNamespace = usingNamespace.Replace("using", " ").Replace(";", " ").Trim();
+                        if (!repxDependenceList.ContainsKey(usingNamespace))
                         {
                             repxFile = item.ToString() + '\n' + repxFile;
                         }
-                        if (!dependenceList.ContainsKey(item1))
+                        if (!dependenceList.ContainsKey(usingNamespace))
                         {
-                            string assemblylocation = LoadLocationAssembly(item1);
+                            string assemblylocation = LoadLocationAssembly(usingNamespace);
                             if (assemblylocation != null)
                             {
                                 parameters.ReferencedAssemblies.Add(assemblylocation);
@@ -258,12 +258,11 @@ namespace Sage.PL.Reports
                     }
                     foreach (var item in repxDependenceList.Values)
                     {
-                        string item1 = item;
-                        item1 = item1.Replace("using", " ").Replace(";", " ").Trim();
+                        string usingNamespace = item.Replace("using", " ").Replace(";", " ").Trim();
                         repxFile = item + '\n' + repxFile;
-                        if (!dependenceList.ContainsKey(item1))
+                        if (!dependenceList.ContainsKey(usingNamespace))
                         {
-                            string assemblylocation = LoadLocationAssembly(item1);
+                            string assemblylocation = LoadLocationAssembly(usingNamespace);
                             if (assemblylocation != null)
                             {
                                 parameters.ReferencedAssemblies.Add(assemblylocation);
