@@ -61,7 +61,6 @@ namespace Sage.PL.Reports
                 fieldInitializers.Add(item.ToString());
             }
             fieldDeclarations.Sort();
-            fieldInitializers.Sort();
 
             var sb = new System.Text.StringBuilder();
 

@@ -39,10 +39,9 @@ namespace Sage.PL.Reports
             {
                 ReportOpeningLocation.Path = ofd.FileName;
                 ReportCompiler rc = new ReportCompiler();
-                ReportObjects ro;
                 try
                 {
-                    ro = rc.CompileReportCode(true, false, null, null, null, null);
+                    ReportObjects ro = rc.CompileReportCode(true, false, null, null, null, null);
                     DynamicCompiledReport.CompiledReport = ro.Report;
 
                     if (ro.ReportDataSource != null)
